@@ -1,0 +1,78 @@
+namespace ZENMEREX.PatchInstaller
+{
+  partial class ModalMessageBox
+  {
+    private System.ComponentModel.IContainer components;
+    private System.Windows.Forms.PictureBox questionPictureBox;
+    private System.Windows.Forms.Button okButton;
+    private System.Windows.Forms.Label messageLabel;
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing && components != null)
+      {
+        components.Dispose();
+      }
+      base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+      this.questionPictureBox = new System.Windows.Forms.PictureBox();
+      this.okButton = new System.Windows.Forms.Button();
+      this.messageLabel = new System.Windows.Forms.Label();
+      ((System.ComponentModel.ISupportInitialize)(this.questionPictureBox)).BeginInit();
+      this.SuspendLayout();
+      // 
+      // questionPictureBox
+      // 
+      this.questionPictureBox.ImeMode = System.Windows.Forms.ImeMode.NoControl;
+      this.questionPictureBox.Location = new System.Drawing.Point(12, 10);
+      this.questionPictureBox.Margin = new System.Windows.Forms.Padding(3, 1, 3, 3);
+      this.questionPictureBox.Name = "questionPictureBox";
+      this.questionPictureBox.Size = new System.Drawing.Size(53, 42);
+      this.questionPictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+      this.questionPictureBox.TabIndex = 5;
+      this.questionPictureBox.TabStop = false;
+      // 
+      // okButton
+      // 
+      this.okButton.Location = new System.Drawing.Point(141, 73);
+      this.okButton.Name = "okButton";
+      this.okButton.Size = new System.Drawing.Size(75, 23);
+      this.okButton.TabIndex = 6;
+      this.okButton.Text = "OK";
+      this.okButton.UseVisualStyleBackColor = true;
+      this.okButton.Click += new System.EventHandler(this.okButton_Click);
+      // 
+      // messageLabel
+      // 
+      this.messageLabel.Location = new System.Drawing.Point(84, 20);
+      this.messageLabel.Name = "messageLabel";
+      this.messageLabel.Size = new System.Drawing.Size(239, 50);
+      this.messageLabel.TabIndex = 7;
+      this.messageLabel.Text = "messageLabel";
+      // 
+      // ModalMessageBox
+      // 
+      this.AcceptButton = this.okButton;
+      this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
+      this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+      this.ClientSize = new System.Drawing.Size(335, 108);
+      this.Controls.Add(this.messageLabel);
+      this.Controls.Add(this.okButton);
+      this.Controls.Add(this.questionPictureBox);
+      this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+      this.MaximizeBox = false;
+      this.MinimizeBox = false;
+      this.Name = "ModalMessageBox";
+      this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+      this.Text = "ZENMEREX Service Pack Installer";
+      this.TopMost = true;
+      ((System.ComponentModel.ISupportInitialize)(this.questionPictureBox)).EndInit();
+      this.ResumeLayout(false);
+      this.PerformLayout();
+
+    }
+  }
+}
