@@ -1113,14 +1113,16 @@ namespace ZENMEREX.Tools.N6Exporter
 							this.myXmlTextWriter.WriteStartElement(XML_TAG_ERROR);
 							this.myXmlTextWriter.WriteElementString(XML_TAG_ERROR_CODE,
 																	theErrorMessage[0].ToString());
-							this.myXmlTextWriter.WriteElementString(XML_TAG_ERROR_ITEM_1,
-																	EncodeForXml(theErrorMessage[1].ToString()));
+							this.myXmlTextWriter.WriteStartElement(XML_TAG_ERROR_ITEM_1);
+							this.myXmlTextWriter.WriteRaw(EncodeForXml(theErrorMessage[1].ToString()));
+							this.myXmlTextWriter.WriteEndElement();
 							// Only unknown-document errors carry a second item, which is the node
 							// name.
 							if (theErrorMessage[2] != null)
 							{
-								this.myXmlTextWriter.WriteElementString(XML_TAG_ERROR_ITEM_2,
-																		EncodeForXml(theErrorMessage[2].ToString()));
+								this.myXmlTextWriter.WriteStartElement(XML_TAG_ERROR_ITEM_2);
+								this.myXmlTextWriter.WriteRaw(EncodeForXml(theErrorMessage[2].ToString()));
+								this.myXmlTextWriter.WriteEndElement();
 							}
 							this.myXmlTextWriter.WriteStartElement(XML_TAG_ERROR_MESSAGE);
 							this.myXmlTextWriter.WriteRaw(EncodeForXml(theErrorMessage[3].ToString()));
@@ -1184,8 +1186,9 @@ namespace ZENMEREX.Tools.N6Exporter
 						{
 							this.myXmlTextWriter.WriteElementString(XML_TAG_ERROR_CODE, 
 				                EncodeForXml(ERROR_CODE_UNEXPECTED_EXCEPTION.ToString()));
-							this.myXmlTextWriter.WriteElementString(XML_TAG_ERROR_MESSAGE,
-								EncodeForXml(e.Message));
+							this.myXmlTextWriter.WriteStartElement(XML_TAG_ERROR_MESSAGE);
+							this.myXmlTextWriter.WriteRaw(EncodeForXml(e.Message));
+							this.myXmlTextWriter.WriteEndElement();
 						}
 		
 						// End document
