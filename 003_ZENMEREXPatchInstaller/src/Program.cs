@@ -34,7 +34,7 @@ namespace ZENMEREX.PatchInstaller
     /// the process is started.
     /// </summary>
     private const string RANU_MANAGER     = @".\RANUManager.exe";
-    private const string RANU_COMMANDLINE = "-s .\\QSRNVivo Kill";
+    private const string RANU_COMMANDLINE = "-s \".\\QSRNVivo\" Kill";
 
     private const string SQL_INSTALLER    = @".\SQLEXPR.EXE";
     private const string SQL_COMMANDLINE  = "/qb INSTANCENAME=QSRNVivo UPGRADE=SQL_Engine";
