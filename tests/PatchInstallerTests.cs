@@ -24,7 +24,12 @@ namespace ZENMEREX.Tests
     static PatchInstallerTests()
     {
       string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-      Process.Start("bash", "\"" + root + "/stubs/patchinstaller-run.sh\" \"" + RunFolder + "\"").WaitForExit();
+      Process layout = Process.Start("bash", "\"" + root + "/stubs/patchinstaller-run.sh\" \"" + RunFolder + "\"");
+      layout.WaitForExit();
+      if (layout.ExitCode != 0)
+      {
+        throw new InvalidOperationException("stubs/patchinstaller-run.sh could not lay out " + RunFolder);
+      }
       Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(RunFolder, "registry"));
     }
 
