@@ -34,7 +34,8 @@ namespace ZENMEREX.Stubs.SqlServerStandIn
         private const byte PACKET_REPLY = 0x04;
         private const byte PACKET_LOGIN7 = 0x10;
         private const byte PACKET_PRELOGIN = 0x12;
-        private const string COLUMNS = "owning_principal_name instance_pipe_name os_process_id heart_beat";
+        private static readonly string[] Columns =
+            { "owning_principal_name", "instance_pipe_name", "os_process_id", "heart_beat" };
 
         private static readonly Regex UseMaster = new Regex(@"^\s*use\s+master\s*$", RegexOptions.IgnoreCase);
         private static readonly Regex ChildInstances = new Regex(
@@ -166,7 +167,7 @@ namespace ZENMEREX.Stubs.SqlServerStandIn
             List<int> columns = new List<int>();
             foreach (string column in select.Groups[1].Value.Split(','))
             {
-                int index = Array.IndexOf(COLUMNS.Split(' '), column.Trim().ToLowerInvariant());
+                int index = Array.IndexOf(Columns, column.Trim().ToLowerInvariant());
                 if (index < 0)
                 {
                     return Error("Invalid column name '" + column.Trim() + "'.");
@@ -180,7 +181,6 @@ namespace ZENMEREX.Stubs.SqlServerStandIn
         {
             MemoryStream tokens = new MemoryStream();
             BinaryWriter w = new BinaryWriter(tokens, Encoding.Unicode);
-            string[] names = COLUMNS.Split(' ');
             // COLMETADATA: NVARCHAR(256) columns, and the process id as a nullable INT (INTN).
             w.Write((byte)0x81);
             w.Write((short)aColumns.Count);
@@ -199,7 +199,7 @@ namespace ZENMEREX.Stubs.SqlServerStandIn
                     w.Write((short)512);
                     w.Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 });
                 }
-                WriteBVarChar(w, names[column]);
+                WriteBVarChar(w, Columns[column]);
             }
             int rows = 0;
             foreach (string line in File.ReadAllLines(myInstancesFile))
