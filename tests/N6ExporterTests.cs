@@ -83,7 +83,7 @@ namespace ZENMEREX.Tests
     public void ExportsDocumentsMemosNodesCodingsLinksAndErrors()
     {
       string project = WriteProject(
-        "DOCSYS", "\n5\n()\n(\"Interview\" 1 3 (1) (3600 . 7200) \"d1\")\n" +
+        "DOCSYS", "\n5\n()\n(\"Interview\" 1 3 (1) (3329204400 . 7200) \"d1\")\n" +
                   "(\"Notes\" 0 2 NIL (3600 . 7200) \"d2\")\n(\"Tom's\" 1 1 NIL (0 . 0) \"d3\")\n",
         "DOCFACTS/d1", "\n((10 . 2) (40 . 3) (50 . 1))\n",
         "DOCFILES/d1", "Desc line 1\nDesc line 2\nab\n\ncd\nef\n",
@@ -93,8 +93,21 @@ namespace ZENMEREX.Tests
         "NODEMEMS/m1", "Shared memo\n",
         "INDEXSYS", INDEXSYS);
 
+      // London keeps summer time, which 1900 did not have: 2005-07-01 11:00 UTC is 12:00 there.
       int rc;
-      XElement root = Export(project, out rc);
+      XElement root;
+      string zone = Environment.GetEnvironmentVariable("TZ");
+      Environment.SetEnvironmentVariable("TZ", "Europe/London");
+      TimeZoneInfo.ClearCachedData();
+      try
+      {
+        root = Export(project, out rc);
+      }
+      finally
+      {
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
+      }
 
       Assert.Equal(0, rc);
       XElement stats = root.Element(Ns + "statistics");
@@ -102,6 +115,7 @@ namespace ZENMEREX.Tests
 
       XElement interview = Document(root, "d1");
       Assert.Equal("Desc line 1" + NL + "Desc line 2" + NL, interview.Element(Ns + "description").Value);
+      Assert.Equal("2005-07-01T12:00:00", interview.Element(Ns + "creationDate").Value);
       Assert.Equal(new[] { "Heading1", "Normal" }, Values(interview, "style"));
       Assert.Equal(new[] { "0", (4 + 2 * NL.Length).ToString() }, Values(interview, "start"));
       Assert.Equal(new[] { (4 + 2 * NL.Length).ToString(), (2 + NL.Length).ToString() }, Values(interview, "length"));
@@ -161,6 +175,7 @@ namespace ZENMEREX.Tests
       Queue tokens = LispUtil.TokeniseLine(reader, "(\"say \\\"hi\\\"\" NIL 42 \"runs");
       Assert.Equal(new object[] { '(', "say \"hi\"", null, 42L, "runs" + NL + NL + "rest", 7L, ')' }, tokens.ToArray());
       Assert.Empty(LispUtil.TokeniseLine(reader, "(1 \"a\" : a comment"));
+      Assert.Equal(new object[] { "C:\\Data\\", 7L }, LispUtil.TokeniseLine(reader, "\"C:\\\\Data\\\\\" 7").ToArray());
     }
   }
 }

@@ -54,19 +54,17 @@ namespace ZENMEREX.Tools.N6Exporter
                   pos = -1;
                }
                
-               // The loop stops only at a quote that has no backslash before it.
-               while (++pos < line.Length && 
-                  (line[pos] != LISP_STRING_MARKER || 
-                  (pos != 0 && line[pos - 1] == LISP_ESCAPE_MARKER)))
+               // The loop stops only at a quote that no backslash escapes.
+               while (++pos < line.Length && line[pos] != LISP_STRING_MARKER)
                {   
-                  // A backslash is dropped when a quote follows it or when it ends the line, so \"
-                  // yields ".
-                  if (line[pos] != LISP_ESCAPE_MARKER || (pos + 1 < line.Length && line[pos + 1] != LISP_STRING_MARKER))
+                  // A backslash is dropped and the character after it kept, so \" yields " and \\
+                  // yields \; a backslash that ends the line is dropped.
+                  if (line[pos] != LISP_ESCAPE_MARKER || ++pos < line.Length)
                   {
                      buff.Append(line[pos]);                     
                   }
                                    
-                  if (pos + 1 == line.Length)
+                  if (pos + 1 >= line.Length)
                   {
                      do
                      {
@@ -142,11 +140,11 @@ namespace ZENMEREX.Tools.N6Exporter
 
       public static DateTime ConvertLispUTC(long aUTC)
       {
-         // The Kind is Unspecified, so ToLocalTime treats this value as UTC before the seconds are
-         // added. For example, 3600 gives local midnight plus one hour.
+         // The Kind is Unspecified, so ToLocalTime treats the sum as UTC and applies the local
+         // offset in force at that date. For example, 3600 gives 01:00 UTC on 1 January 1900, as local time.
          DateTime baseTime = new DateTime(1900, 1, 1, 0, 0, 0);
-         baseTime = baseTime.ToLocalTime();        
          baseTime = baseTime.AddSeconds(aUTC);
+         baseTime = baseTime.ToLocalTime();        
          return baseTime;
       }
 	}
