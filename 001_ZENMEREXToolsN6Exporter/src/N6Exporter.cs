@@ -362,6 +362,7 @@ namespace ZENMEREX.Tools.N6Exporter
 				// Create the xml output to the project file
                 if (!this.InitializeXmlTextWriter())
                 {
+                    this.DeleteDummyOutputFile();
                     return false;
                 }
 			}
@@ -1145,14 +1146,18 @@ namespace ZENMEREX.Tools.N6Exporter
 						Boolean theOutOfDiskSpace = false;
 						// This is reached when any step above throws, for example a
 						// facts-independent parse error, a repeated name or ID in a Hashtable, or
-						// a full disk. The first character of the output path is used as the drive
-						// letter.
-						DriveInfo theDriveInfo = new DriveInfo(this.myOutputFilename.Substring(0, 1));
-						// With fewer than DUMMY_FILE_SIZE bytes free, the disk-space error is
-						// written instead of the exception message.
-						if (theDriveInfo.AvailableFreeSpace < DUMMY_FILE_SIZE)
+						// a full disk. As in CreateDummyOutputFile, only a drive-letter path has
+						// its free space checked.
+						if (myOutputFilename.Length > 2 &&
+							myOutputFilename[1] == ':')
 						{
-							theOutOfDiskSpace = true;
+							DriveInfo theDriveInfo = new DriveInfo(this.myOutputFilename.Substring(0, 1));
+							// With fewer than DUMMY_FILE_SIZE bytes free, the disk-space error is
+							// written instead of the exception message.
+							if (theDriveInfo.AvailableFreeSpace < DUMMY_FILE_SIZE)
+							{
+								theOutOfDiskSpace = true;
+							}
 						}
 
 						// Deleting the spare file first frees DUMMY_FILE_SIZE bytes so the error
@@ -1469,7 +1474,8 @@ namespace ZENMEREX.Tools.N6Exporter
             myXmlTextWriter.WriteRaw(EncodeForXml(theDocName));
             myXmlTextWriter.WriteEndElement();
 
-            if (theDocString != NUDIST_NO_DESCRIPTION)
+            // Each description line keeps its line break, so the placeholder line ends with one.
+            if (theDocString != NUDIST_NO_DESCRIPTION + Environment.NewLine)
             {
                 myXmlTextWriter.WriteStartElement(XML_TAG_DESCRIPTION);
                 myXmlTextWriter.WriteRaw(EncodeForXml(theDocString));
