@@ -70,6 +70,25 @@ namespace ZENMEREX.Tests
       return shown;
     }
 
+    // Runs Main with a shell script in place of one of the programs it starts, then puts the
+    // program back.
+    private static string RunWith(string aProgram, string aScript, params string[] args)
+    {
+      string program = Path.Combine(RunFolder, aProgram);
+      File.Move(program, program + ".saved");
+      try
+      {
+        File.WriteAllText(program, "#!/bin/sh\n" + aScript + "\n");
+        Process.Start("chmod", "+x \"" + program + "\"").WaitForExit();
+        return Run(null, null, args);
+      }
+      finally
+      {
+        File.Delete(program);
+        File.Move(program + ".saved", program);
+      }
+    }
+
     private static bool SameImage(Image anImage, Bitmap aBitmap)
     {
       Bitmap image = (Bitmap)anImage;
@@ -135,6 +154,10 @@ namespace ZENMEREX.Tests
       // Exit codes reach Mono as 0 to 255, so the 1223 and 1602 cancel codes can't be tried here.
       Assert.Equal("Error: SQL Installation Error: 3", Run("3", null, "NV7SP2"));
       Assert.Equal("Error: Update Installation Error: 5", Run(null, "5", "NV7SP2"));
+      Assert.Equal("Error: Installation Error: 3", RunWith("RANUManager.exe", "exit 3", "NV7SP2"));
+      // An update that writes more to its output than a pipe holds.
+      Assert.Equal("Information: Successfully installed NVivo 7 SP2.",
+        RunWith("Update.exe", "yes Copying files | head -c 200000", "NV7SP2"));
 
       string nvivo = Path.Combine(RunFolder, "NVivo");
       File.Copy("/bin/sleep", nvivo, true);

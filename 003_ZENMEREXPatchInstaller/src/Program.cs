@@ -212,7 +212,7 @@ namespace ZENMEREX.PatchInstaller
       // Check the registry to ensure that the upgrade path is valid (eg SP4 cannot be installed unless SP2 is already installed)
       try
       {
-        RegistryKey installerKey = OpenSubKey(Registry.LocalMachine, anInstallerKey, true);
+        RegistryKey installerKey = OpenSubKey(Registry.LocalMachine, anInstallerKey, false);
         if (installerKey != null)
         {
           string fileVersion = (string)installerKey.GetValue(DISPLAY_VERSION_VALUE);
@@ -238,6 +238,10 @@ namespace ZENMEREX.PatchInstaller
     {
       int startInstanceExitCode = LaunchProcess(RANU_MANAGER, RANU_COMMANDLINE);
 
+      if (startInstanceExitCode != EXIT_CODE_SUCCESS)
+      {
+        Message = myInstallationErrorMsg + startInstanceExitCode;
+      }
       return startInstanceExitCode == EXIT_CODE_SUCCESS;
     }
 
@@ -291,6 +295,7 @@ namespace ZENMEREX.PatchInstaller
         DeleteValue(key, NO_MODIFY_VALUE, false);
         DeleteValue(key, NO_REMOVE_VALUE, false);
         DeleteValue(key, SYSTEM_COMPONENT_VALUE, false);
+        key.Close();
       }
 
       // Remove Update SP entries from InstallShield registry location
@@ -301,6 +306,7 @@ namespace ZENMEREX.PatchInstaller
         // a subkey that still has children can't be removed this way, and that failure is
         // swallowed.
         DeleteSubKey(key, aProductGuid, false);
+        key.Close();
       }
 
       // Remove Update SP entries from InstallShield registry location
@@ -310,6 +316,7 @@ namespace ZENMEREX.PatchInstaller
         // Here the subkey name is the fixed prefix followed by the GUID, braces included, directly
         // under the uninstall key.
         DeleteSubKey(key, INSTALLSHIELD_NAME + aProductGuid, false);
+        key.Close();
       }
 
       // Remove initial install entry for InstallShield installation method
@@ -319,21 +326,26 @@ namespace ZENMEREX.PatchInstaller
         DeleteValue(key, NO_MODIFY_VALUE, false);
         DeleteValue(key, NO_REMOVE_VALUE, false);
         DeleteValue(key, SYSTEM_COMPONENT_VALUE, false);
+        key.Close();
       }
     }
     
     private static int LaunchProcess(string anApplicationName, string anArguments)
     {
       ProcessStartInfo anInfo = new ProcessStartInfo(anApplicationName, anArguments);
-      // Redirecting standard output requires the shell to be off; WaitForExit then blocks this
+      // Redirecting standard output requires the shell to be off. The output is read to its end,
+      // so a child that writes more than the pipe holds never blocks; WaitForExit then blocks this
       // thread until the child ends, so each installer finishes before the next step starts.
       anInfo.UseShellExecute = false;
       anInfo.RedirectStandardOutput = true;
       anInfo.WindowStyle = ProcessWindowStyle.Hidden;
-      Process process = Process.Start(anInfo);
-      StreamReader output = process.StandardOutput;
-      process.WaitForExit();
-      return (process.HasExited) ? process.ExitCode : EXIT_CODE_FAIL;
+      using (Process process = Process.Start(anInfo))
+      {
+        StreamReader output = process.StandardOutput;
+        output.ReadToEnd();
+        process.WaitForExit();
+        return (process.HasExited) ? process.ExitCode : EXIT_CODE_FAIL;
+      }
     }
 
     private static bool IsProcessRunning(string aProcessName)
