@@ -5,7 +5,7 @@
  * type/delay integer pairs and passes them in a SERVICE_FAILURE_ACTIONS structure to
  * ChangeServiceConfig2. A finally block unlocks and closes the handles and frees the memory on
  * every exit path, including the early returns. It returns false when a handle can't be obtained,
- * when access is denied or when an exception is thrown.
+ * when the actions can't be set (access denied or any other error) or when an exception is thrown.
  */
 using System;
 using System.Collections;
@@ -44,7 +44,7 @@ namespace ZENMEREX.PatchInstaller
     [DllImport("advapi32.dll")]
     private static extern IntPtr LockServiceDatabase(IntPtr hSCManager);
 
-    [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2")]
+    [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", SetLastError = true)]
     private static extern bool ChangeServiceFailureActions(IntPtr hService, int dwInfoLevel, [MarshalAs(UnmanagedType.Struct)] ref SERVICE_FAILURE_ACTIONS lpInfo);
 
     [DllImport("advapi32.dll")]
@@ -52,9 +52,6 @@ namespace ZENMEREX.PatchInstaller
 
     [DllImport("advapi32.dll")]
     private static extern bool UnlockServiceDatabase(IntPtr hSCManager);
-
-    [DllImport("kernel32.dll")]
-    private static extern int GetLastError();
     
     private ProcessService()
     {
@@ -80,7 +77,7 @@ namespace ZENMEREX.PatchInstaller
         // attempt to get a handle for the Service Control Manager
         aSCManager = OpenSCManager(null,null,SC_MANAGER_ALL_ACCESS);
 
-        if (aSCManager.ToInt32() <= 0)
+        if (aSCManager == IntPtr.Zero)
         {
           return false;
         }
@@ -88,7 +85,7 @@ namespace ZENMEREX.PatchInstaller
         // attempt to lock the SCM
         aLockHandle = LockServiceDatabase(aSCManager);
 
-        if (aLockHandle.ToInt32() <=0)
+        if (aLockHandle == IntPtr.Zero)
         {
           return false;
         }
@@ -96,7 +93,7 @@ namespace ZENMEREX.PatchInstaller
         // attempt to get a handle for this service
         aService = OpenService(aSCManager, aServiceName, SERVICE_ALL_ACCESS);
 
-        if (aService.ToInt32() <= 0)
+        if (aService == IntPtr.Zero)
         {
           return false;
         }
@@ -122,15 +119,17 @@ namespace ZENMEREX.PatchInstaller
         SERVICE_FAILURE_ACTIONS anInfo = new SERVICE_FAILURE_ACTIONS();
         anInfo.cActions = nActions;
         anInfo.dwResetPeriod = 0;
-        anInfo.lpsaActions = anActionsPtr.ToInt32();
+        anInfo.lpsaActions = anActionsPtr;
 
         if (!ChangeServiceFailureActions(aService, SERVICE_CONFIG_FAILURE_ACTIONS, ref anInfo))
         {
-          int anError = GetLastError();
+          int anError = Marshal.GetLastWin32Error();
           if(anError == ERROR_ACCESS_DENIED)
           {
             return false;
           }
+          // Any other error leaves the actions unset as well.
+          anReturnValue = false;
         }
       }
       catch (Exception)
@@ -197,7 +196,8 @@ namespace ZENMEREX.PatchInstaller
 
     /// <summary>
     /// Field order mirrors the native structure so it can be passed by ref; the two strings stay
-    /// null, and the actions pointer is carried as an int.
+    /// null, and the actions pointer is carried as an IntPtr, pointer-sized in 32-bit and 64-bit
+    /// processes alike.
     /// </summary>
     private struct SERVICE_FAILURE_ACTIONS
     {
@@ -205,7 +205,7 @@ namespace ZENMEREX.PatchInstaller
       public string lpRebootMsg;
       public string lpCommand;
       public int cActions;
-      public int lpsaActions;
+      public IntPtr lpsaActions;
     }
     
     /// <summary>
