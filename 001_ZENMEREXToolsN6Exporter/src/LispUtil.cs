@@ -141,7 +141,8 @@ namespace ZENMEREX.Tools.N6Exporter
       public static DateTime ConvertLispUTC(long aUTC)
       {
          // The Kind is Unspecified, so ToLocalTime treats the sum as UTC and applies the local
-         // offset in force at that date. For example, 3600 gives 01:00 UTC on 1 January 1900, as local time.
+         // offset in force at that date. For example, 3600 gives 01:00 UTC on 1 January 1900, as
+         // local time.
          DateTime baseTime = new DateTime(1900, 1, 1, 0, 0, 0);
          baseTime = baseTime.AddSeconds(aUTC);
          baseTime = baseTime.ToLocalTime();        
