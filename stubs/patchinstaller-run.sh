@@ -8,7 +8,7 @@ set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 mkdir -p "$1"
 cd "$1"
-cp "$root"/003_ZENMEREXPatchInstaller/bin/Debug/net48/* .
+cp "$root"/ZENMEREX.PatchInstaller/bin/Debug/net48/* .
 cp "$root"/stubs/InstallerStandIn/bin/Debug/net48/InstallerStandIn.exe SQLEXPR.EXE
 cp "$root"/stubs/InstallerStandIn/bin/Debug/net48/InstallerStandIn.exe Update.exe
 rm -rf registry
