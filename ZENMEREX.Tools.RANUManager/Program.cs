@@ -47,7 +47,7 @@ namespace ZENMEREX.Tools.RANUManager
         private const int OWNING_PRINCIPAL_NAME = 0;
         private const int INSTANCE_PIPE_NAME = 1;
         private const int OS_PROCESS_ID = 2;
-        private const int HEART_BAET = 3;
+        private const int HEART_BEAT = 3;
         private const string USE_MASTER_SQL = "use master";
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace ZENMEREX.Tools.RANUManager
                             userInstance.Owner = sqlReader.GetString(OWNING_PRINCIPAL_NAME);
                             userInstance.NamedPipe = sqlReader.GetString(INSTANCE_PIPE_NAME);
                             userInstance.ProcessID = sqlReader.GetInt32(OS_PROCESS_ID);
-                            userInstance.Heartbeat = sqlReader.GetString(HEART_BAET);
+                            userInstance.Heartbeat = sqlReader.GetString(HEART_BEAT);
 
                             myUserInstanceList.Add(userInstance);
                         }
