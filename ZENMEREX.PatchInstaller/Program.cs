@@ -9,7 +9,6 @@
  */
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Windows.Forms;
 
 using Microsoft.Win32;
@@ -104,7 +103,7 @@ namespace ZENMEREX.PatchInstaller
         // matched ordinally ignoring case, so nv7sp4 selects the same routine as NV7SP4.
         if (argv.Length == 1)
         {
-          string serviceCode = (string)argv.GetValue(0);
+          string serviceCode = argv[0];
 
           if (serviceCode.Equals(SERVICEPACK_CODE_NV7SP4, StringComparison.OrdinalIgnoreCase))
           {
@@ -341,8 +340,7 @@ namespace ZENMEREX.PatchInstaller
       anInfo.WindowStyle = ProcessWindowStyle.Hidden;
       using (Process process = Process.Start(anInfo))
       {
-        StreamReader output = process.StandardOutput;
-        output.ReadToEnd();
+        process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.HasExited) ? process.ExitCode : EXIT_CODE_FAIL;
       }
