@@ -3,7 +3,7 @@ namespace ZENMEREX.PatchInstaller
   partial class ModalMessageBox
   {
     private System.ComponentModel.IContainer components;
-    private System.Windows.Forms.PictureBox questionPictureBox;
+    private System.Windows.Forms.PictureBox iconPictureBox;
     private System.Windows.Forms.Button okButton;
     private System.Windows.Forms.Label messageLabel;
 
@@ -18,22 +18,22 @@ namespace ZENMEREX.PatchInstaller
 
     private void InitializeComponent()
     {
-      this.questionPictureBox = new System.Windows.Forms.PictureBox();
+      this.iconPictureBox = new System.Windows.Forms.PictureBox();
       this.okButton = new System.Windows.Forms.Button();
       this.messageLabel = new System.Windows.Forms.Label();
-      ((System.ComponentModel.ISupportInitialize)(this.questionPictureBox)).BeginInit();
+      ((System.ComponentModel.ISupportInitialize)(this.iconPictureBox)).BeginInit();
       this.SuspendLayout();
       // 
-      // questionPictureBox
+      // iconPictureBox
       // 
-      this.questionPictureBox.ImeMode = System.Windows.Forms.ImeMode.NoControl;
-      this.questionPictureBox.Location = new System.Drawing.Point(12, 10);
-      this.questionPictureBox.Margin = new System.Windows.Forms.Padding(3, 1, 3, 3);
-      this.questionPictureBox.Name = "questionPictureBox";
-      this.questionPictureBox.Size = new System.Drawing.Size(53, 42);
-      this.questionPictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-      this.questionPictureBox.TabIndex = 5;
-      this.questionPictureBox.TabStop = false;
+      this.iconPictureBox.ImeMode = System.Windows.Forms.ImeMode.NoControl;
+      this.iconPictureBox.Location = new System.Drawing.Point(12, 10);
+      this.iconPictureBox.Margin = new System.Windows.Forms.Padding(3, 1, 3, 3);
+      this.iconPictureBox.Name = "iconPictureBox";
+      this.iconPictureBox.Size = new System.Drawing.Size(53, 42);
+      this.iconPictureBox.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+      this.iconPictureBox.TabIndex = 5;
+      this.iconPictureBox.TabStop = false;
       // 
       // okButton
       // 
@@ -61,7 +61,7 @@ namespace ZENMEREX.PatchInstaller
       this.ClientSize = new System.Drawing.Size(335, 108);
       this.Controls.Add(this.messageLabel);
       this.Controls.Add(this.okButton);
-      this.Controls.Add(this.questionPictureBox);
+      this.Controls.Add(this.iconPictureBox);
       this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
       this.MaximizeBox = false;
       this.MinimizeBox = false;
@@ -69,7 +69,7 @@ namespace ZENMEREX.PatchInstaller
       this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
       this.Text = "ZENMEREX Service Pack Installer";
       this.TopMost = true;
-      ((System.ComponentModel.ISupportInitialize)(this.questionPictureBox)).EndInit();
+      ((System.ComponentModel.ISupportInitialize)(this.iconPictureBox)).EndInit();
       this.ResumeLayout(false);
       this.PerformLayout();
 

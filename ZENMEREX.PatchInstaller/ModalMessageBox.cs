@@ -31,7 +31,7 @@ namespace ZENMEREX.PatchInstaller
       // Skipped in the designer, which has no real values to show.
       if (!DesignMode)
       {
-        questionPictureBox.Image = (mySuccess) ? SystemIcons.Information.ToBitmap() : SystemIcons.Error.ToBitmap();
+        iconPictureBox.Image = (mySuccess) ? SystemIcons.Information.ToBitmap() : SystemIcons.Error.ToBitmap();
         messageLabel.Text = myMessage;
         Text = myTitle;
       }
