@@ -1729,8 +1729,7 @@ namespace ZENMEREX.Tools.N6Exporter
         private String GetNewDocID() 
         {
 			// Each ID is 'D' plus the counter before it is incremented, giving D5 then D6.
-			String theNewDocID = String.Format("D{0}",this.myNextDocNum++);
-            return theNewDocID;
+			return String.Format("D{0}",this.myNextDocNum++);
         }
 
         /// <summary>
@@ -1740,8 +1739,7 @@ namespace ZENMEREX.Tools.N6Exporter
         private String GetNewNodeID()
         {
 			// Same scheme with 'N', starting at N1.
-			String theNewNodeID = String.Format("N{0}",this.myNextNodeNum++);
-            return theNewNodeID;
+			return String.Format("N{0}",this.myNextNodeNum++);
         }
 
 
@@ -1817,10 +1815,6 @@ namespace ZENMEREX.Tools.N6Exporter
 			
 			//	Node Description
 			theValue = theLineElements.Dequeue();
-			if (theValue != null)
-			{
-				Object theDescription = (String)theValue;
-			}
 			
 			//	Node Memo
 			theValue = theLineElements.Dequeue();
@@ -2105,7 +2099,7 @@ namespace ZENMEREX.Tools.N6Exporter
 			{
 				// The memo slot holds a file name, and only memos that ExportNodeMemo wrote have
 				// an ID in the map; a node whose memo file is missing therefore gets no link.
-				String theMemoDocID = (String)this.myNodeMemoToDocMap[(String)theValue];
+				String theMemoDocID = (String)this.myNodeMemoToDocMap[theValue];
 				if (theMemoDocID != null)
 				{
 					this.myNodeMemoLinks.Add(theNodeID, theMemoDocID);
@@ -2136,7 +2130,7 @@ namespace ZENMEREX.Tools.N6Exporter
 			myXmlTextWriter.WriteAttributeString(XML_TAG_NODE_TYPE, aType);
 
 			myXmlTextWriter.WriteStartElement(XML_TAG_TITLE);
-			myXmlTextWriter.WriteRaw(EncodeForXml(theNodeName.ToString()));	
+			myXmlTextWriter.WriteRaw(EncodeForXml(theNodeName));	
 			myXmlTextWriter.WriteEndElement();
 
 			// Output note if one exists 
@@ -2242,7 +2236,7 @@ namespace ZENMEREX.Tools.N6Exporter
                         
                             // Non normalized to Xml schema character
                             // offsets, create coding element
-                            myXmlTextWriter.WriteStartElement("code");
+                            myXmlTextWriter.WriteStartElement(XML_TAG_CODE);
 
                             myXmlTextWriter.WriteElementString(XML_TAG_DOCUMENT, theDocID);
 
@@ -2389,7 +2383,7 @@ namespace ZENMEREX.Tools.N6Exporter
             StringBuilder theNewLine = new StringBuilder();
             for (Int32 i = 0; i < aLine.Length; i++ ) 
             {
-                if ((Int32)aLine[i] < LAST_NORMAL_ASCII_CHAR)
+                if (aLine[i] < LAST_NORMAL_ASCII_CHAR)
                 {
 					switch (aLine[i])
 					{
@@ -2420,7 +2414,7 @@ namespace ZENMEREX.Tools.N6Exporter
 						default:
 							// Anything below 0x20 that was not handled above is a control
 							// character that XML 1.0 does not allow, so it is dropped.
-							if (aLine[i] >= (Char)0x20)
+							if (aLine[i] >= 0x20)
 							{
 								theNewLine.Append(aLine[i]);
 							}
