@@ -81,18 +81,18 @@ namespace ZENMEREX.Tools.N6Exporter
             }
             else if (Char.IsDigit(line[pos]))
             {               
-               StringBuilder p = new StringBuilder();
-               p.Append(line[pos]);
+               StringBuilder digits = new StringBuilder();
+               digits.Append(line[pos]);
               
                // Takes digits greedily, so "123)" yields 123L, and pos ends on the 3.
                while (pos + 1 < line.Length && Char.IsDigit(line[pos + 1]))
                {                                    
-                  p.Append(line[++pos]);
+                  digits.Append(line[++pos]);
                }                  
                
                try
                {
-                  result.Enqueue(Convert.ToInt64(p.ToString()));               
+                  result.Enqueue(Convert.ToInt64(digits.ToString()));               
                }
                catch (OverflowException)
                {
