@@ -55,9 +55,10 @@ namespace ZENMEREX.Tests
         {
           box.Invoke((MethodInvoker)delegate
           {
-            if (box.Visible)
+            // Mono can run this once the window is mapped, before OnLoad has set the icon and the text.
+            Image icon = box.Controls.OfType<PictureBox>().Single().Image;
+            if (box.Visible && icon != null)
             {
-              Image icon = box.Controls.OfType<PictureBox>().Single().Image;
               shown = (SameImage(icon, SystemIcons.Information.ToBitmap()) ? "Information: " :
                 SameImage(icon, SystemIcons.Error.ToBitmap()) ? "Error: " : "?: ") +
                 box.Controls.OfType<Label>().Single().Text;
