@@ -102,11 +102,8 @@ namespace ZENMEREX.Stubs.SqlServerStandIn
                 {
                     byte[] text = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName +
                         ";InstanceName;" + name + ";IsClustered;No;Version;9.00.1399.06;tcp;" + aPort + ";;");
-                    byte[] reply = new byte[text.Length + 3];
-                    reply[0] = 0x05;
-                    reply[1] = (byte)text.Length;
-                    reply[2] = (byte)(text.Length >> 8);
-                    text.CopyTo(reply, 3);
+                    // The response (0x05, 2-byte length, text) is laid out as a TDS token is.
+                    byte[] reply = Token(0x05, text);
                     aBrowser.Send(reply, reply.Length, from);
                 }
             }
