@@ -1143,22 +1143,11 @@ namespace ZENMEREX.Tools.N6Exporter
 					{
 						// On unexpected error (probably disk space), delete the possibly invalid output file
 						// and replace with dummy of same size to ensure can succeed.
-						Boolean theOutOfDiskSpace = false;
 						// This is reached when any step above throws, for example a
 						// facts-independent parse error, a repeated name or ID in a Hashtable, or
-						// a full disk. As in CreateDummyOutputFile, only a drive-letter path has
-						// its free space checked.
-						if (myOutputFilename.Length > 2 &&
-							myOutputFilename[1] == ':')
-						{
-							DriveInfo theDriveInfo = new DriveInfo(this.myOutputFilename.Substring(0, 1));
-							// With fewer than DUMMY_FILE_SIZE bytes free, the disk-space error is
-							// written instead of the exception message.
-							if (theDriveInfo.AvailableFreeSpace < DUMMY_FILE_SIZE)
-							{
-								theOutOfDiskSpace = true;
-							}
-						}
+						// a full disk. When out of disk space, the disk-space error is written
+						// instead of the exception message.
+						Boolean theOutOfDiskSpace = this.IsOutOfDiskSpace();
 
 						// Deleting the spare file first frees DUMMY_FILE_SIZE bytes so the error
 						// output below has room. It also resets the name, so the call in the
@@ -2432,14 +2421,10 @@ namespace ZENMEREX.Tools.N6Exporter
         }
 		
         /// <summary>
-        /// Reserves DUMMY_FILE_SIZE bytes beside the output by writing that many spaces to the
-        /// spare file; Export deletes the file after a failure to free room for the error output,
-        /// and deletes it again at the end. Returns false without writing when a drive-letter path
-        /// has less free space than that.
+        /// True when the output is on a drive letter with fewer than DUMMY_FILE_SIZE bytes free.
         /// </summary>
-        private Boolean CreateDummyOutputFile()
+        private Boolean IsOutOfDiskSpace()
         {
-			// If the output is on a drive letter, check there is room for the dummy file
 			if (myOutputFilename.Length > 2 &&
 				myOutputFilename[1] == ':')
 			{
@@ -2448,8 +2433,24 @@ namespace ZENMEREX.Tools.N6Exporter
 				DriveInfo theDriveInfo = new DriveInfo(this.myOutputFilename.Substring(0, 1));
                 if (theDriveInfo.AvailableFreeSpace < DUMMY_FILE_SIZE) 
 				{
-					return false;
+					return true;
 				}
+			}
+			return false;
+		}
+		
+        /// <summary>
+        /// Reserves DUMMY_FILE_SIZE bytes beside the output by writing that many spaces to the
+        /// spare file; Export deletes the file after a failure to free room for the error output,
+        /// and deletes it again at the end. Returns false without writing when a drive-letter path
+        /// has less free space than that.
+        /// </summary>
+        private Boolean CreateDummyOutputFile()
+        {
+			// If the output is on a drive letter, check there is room for the dummy file
+			if (this.IsOutOfDiskSpace())
+			{
+				return false;
 			}
 			
 			// Write dummy output file
